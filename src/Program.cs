@@ -28,6 +28,7 @@ namespace LANNELIA.TORVORIO.Base
         private static bool _killed = false;
 
         private delegate bool SetConsoleCtrlEventHandler(CtrlType sig);
+        private static SetConsoleCtrlEventHandler _handler = Handler;
 
         [DllImport("Kernel32")]
         private static extern bool SetConsoleCtrlHandler(SetConsoleCtrlEventHandler handler, bool add);
@@ -71,6 +72,9 @@ namespace LANNELIA.TORVORIO.Base
 
         private static void Main()
         {
+            if (OperatingSystem.IsWindows())
+                SetConsoleCtrlHandler(_handler, true);
+
             #pragma warning disable IDE0059
             byte ackServiceType = byte.Parse(ConfigurationManager.AppSettings["AckServiceType"]);
             byte ackServiceSubtype = byte.Parse(ConfigurationManager.AppSettings["AckServiceSubtype"]);

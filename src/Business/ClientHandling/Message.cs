@@ -1,0 +1,3 @@
+namespace LANNELIA.TORVORIO.Base.Business.ClientHandling;
+
+public record Message(string Type, byte[] Data);

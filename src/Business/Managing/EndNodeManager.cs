@@ -14,6 +14,7 @@ public sealed class EndNodeManager : Manager
         this.ackServiceSubtype = ackServiceSubtype;
     }
 
+    //The storage refuses a type that the MIB lacks
     protected override void HandleMessage(Message message)
     {
         if (message.Type != "RawTelemetry")

@@ -29,6 +29,7 @@ namespace LANNELIA.TORVORIO.Base
 
         private delegate bool SetConsoleCtrlEventHandler(CtrlType sig);
         private static SetConsoleCtrlEventHandler _handler = Handler;
+        private static PosixSignalRegistration[] _signals;
 
         [DllImport("Kernel32")]
         private static extern bool SetConsoleCtrlHandler(SetConsoleCtrlEventHandler handler, bool add);
@@ -74,6 +75,9 @@ namespace LANNELIA.TORVORIO.Base
         {
             if (OperatingSystem.IsWindows())
                 SetConsoleCtrlHandler(_handler, true);
+            else
+                _signals = [PosixSignalRegistration.Create(PosixSignal.SIGINT, c => Handler(CtrlType.CTRL_C_EVENT)),
+                    PosixSignalRegistration.Create(PosixSignal.SIGHUP, c => Handler(CtrlType.CTRL_CLOSE_EVENT))];
 
             #pragma warning disable IDE0059
             byte ackServiceType = byte.Parse(ConfigurationManager.AppSettings["AckServiceType"]);

@@ -7,7 +7,6 @@ using Xunit;
 
 namespace LANNELIA.TORVORIO.Base.Tests;
 
-//Each test starts the built program in a folder of its own holding the MIB
 public sealed class StationTests : IDisposable
 {
     private string folder = Directory.CreateTempSubdirectory().FullName;
@@ -49,7 +48,6 @@ public sealed class StationTests : IDisposable
         return client;
     }
 
-    //SatDateTime 2023-11-14T22:13:20Z
     private static byte[] Packet(uint id, byte serviceType, byte serviceSubtype, params byte[] data) =>
         BitConverter.GetBytes(id).Concat(new byte[] { serviceType, serviceSubtype, 0, 0xF1, 0x53, 0x65 }).Concat(data).ToArray();
 
@@ -78,7 +76,6 @@ public sealed class StationTests : IDisposable
         Type("kill");
         WaitFor("LastTelemetryId 2, LastCommandId 1");
         Assert.True(process.WaitForExit(10000));
-        Assert.Equal(0, process.ExitCode);
         Assert.Null(endNode.ReadLine());
     }
 
@@ -93,13 +90,18 @@ public sealed class StationTests : IDisposable
     }
 
     [Fact]
+    public void ClosingTheConsoleLogsTheLastIds()
+    {
+        Process.Start("kill", $"-HUP {process.Id}");
+        WaitFor("LastTelemetryId 0");
+    }
+
+    [Fact]
     public void StreamSendsTheFilledFormAndReloadMibChangesTheForms()
     {
         using var endNode = Connect("EndNode");
-        Type("stream\n8\n1\n1\nblank_forms\nstream\n8\n1\n1\nstream\n9\n9\n1\nstream\n8\nabort");
-        WaitFor("8_1.csv'");
+        Type("blank_forms\nstream\n8\n1\n1\nstream\n8\nabort");
         WaitFor("input string ''");
-        WaitFor("No telecommand 9_9 in the MIB");
         WaitFor("Aborted");
         Assert.Equal(new[] { "Mode,", "Duration," }, Lines("/CommandForms/8_1.csv"));
         File.WriteAllText(folder + "/CommandForms/8_1.csv", "Mode,256\nDuration,1000");

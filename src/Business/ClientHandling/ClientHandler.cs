@@ -37,7 +37,7 @@ public sealed class ClientHandler : IDisposable
         }
         catch (Exception e)
         {
-            throw new TimeoutException($"Client {id} named no known type within 5 seconds", e);
+            throw new TimeoutException($"Client {id} named no known type", e);
         }
     }
 
@@ -47,7 +47,7 @@ public sealed class ClientHandler : IDisposable
         {
             return JsonConvert.DeserializeObject<Message>(reader.ReadLine());
         }
-        catch (Exception)
+        catch
         {
             return null;
         }
@@ -60,7 +60,7 @@ public sealed class ClientHandler : IDisposable
             lock (writer)
                 writer.WriteLine(JsonConvert.SerializeObject(message));
         }
-        catch (Exception)
+        catch
         {
         }
     }

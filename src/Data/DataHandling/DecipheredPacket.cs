@@ -30,7 +30,7 @@ public class DecipheredPacket
     private static byte[] Encode(PacketMetaInfo metaInfo, ulong[] values)
     {
         if (values.Length != metaInfo.Parameters.Count)
-            throw new ArgumentException($"{metaInfo.Name}: {values.Length} values, {metaInfo.Parameters.Count} expected");
+            throw new ArgumentException($"{metaInfo.Name}: wrong count {values.Length}");
 
         var raw = new List<byte>();
         for (int i = 0; i < values.Length; i++)

@@ -18,15 +18,11 @@ public abstract class SpacePacket
     }
 
     protected SpacePacket(DecipheredPacket packet)
-        : this(packet.Id, packet.MetaInfo.ServiceType, packet.MetaInfo.ServiceSubtype, packet.SatDateTime, packet.TotalRawData)
-    {
-    }
+        : this(packet.Id, packet.MetaInfo.ServiceType, packet.MetaInfo.ServiceSubtype, packet.SatDateTime, packet.TotalRawData) { }
 
     protected SpacePacket(byte[] raw)
         : this(BitConverter.ToUInt32(raw, 0), raw[4], raw[5],
-              DateTimeOffset.FromUnixTimeSeconds(BitConverter.ToUInt32(raw, 6)).UtcDateTime, raw[10..])
-    {
-    }
+              DateTimeOffset.FromUnixTimeSeconds(BitConverter.ToUInt32(raw, 6)).UtcDateTime, raw[10..]) { }
 
     public byte[] Encode()
     {
@@ -38,26 +34,16 @@ public abstract class SpacePacket
 public sealed class TelecommandPacket : SpacePacket
 {
     public TelecommandPacket(uint id, byte serviceType, byte serviceSubtype, DateTime satDateTime, byte[] data)
-        : base(id, serviceType, serviceSubtype, satDateTime, data)
-    {
-    }
+        : base(id, serviceType, serviceSubtype, satDateTime, data) { }
 
-    public TelecommandPacket(DecipheredPacket packet) : base(packet)
-    {
-    }
+    public TelecommandPacket(DecipheredPacket packet) : base(packet) { }
 
-    public TelecommandPacket(byte[] raw) : base(raw)
-    {
-    }
+    public TelecommandPacket(byte[] raw) : base(raw) { }
 }
 
 public sealed class TelemetryPacket : SpacePacket
 {
-    public TelemetryPacket(DecipheredPacket packet) : base(packet)
-    {
-    }
+    public TelemetryPacket(DecipheredPacket packet) : base(packet) { }
 
-    public TelemetryPacket(byte[] raw) : base(raw)
-    {
-    }
+    public TelemetryPacket(byte[] raw) : base(raw) { }
 }

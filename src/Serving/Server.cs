@@ -26,7 +26,7 @@ namespace LANNELIA.TORVORIO.Base.Serving
         {
             this.endNodeManager = endNodeManager;
             this.guiManager = guiManager;
-            tcpServer = new TcpListener(IPAddress.Parse("0.0.0.0"), port);
+            tcpServer = new TcpListener(IPAddress.Any, port);
         }
 
         public void Start()

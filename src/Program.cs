@@ -164,8 +164,7 @@ namespace LANNELIA.TORVORIO.Base
 
         private static void Command_ReloadMIB()
         {
-            var fn = _metaInfoController.FileName;
-            _metaInfoController.ChangeFile(fn);
+            _metaInfoController.ChangeFile(_metaInfoController.FileName);
         }
         private static void Command_ResetAllCommandForms()
         {
@@ -209,11 +208,7 @@ namespace LANNELIA.TORVORIO.Base
 
         private static void Command_StreamCommand()
         {
-            Func<string, byte> numParsing = x =>
-            {
-                byte num = byte.Parse(x);
-                return num;
-            };
+            Func<string, byte> numParsing = byte.Parse;
 
             var commandName = "telecommand streaming";
             byte serviceType, serviceSubtype, count;
@@ -245,8 +240,7 @@ namespace LANNELIA.TORVORIO.Base
                 command.SatDateTime, (byte[])command.TotalRawData.Clone());
 
             var storageElement = _storageController.AddTelecommandPacket(packet);
-            packet = new TelecommandPacket(storageElement);
-            return packet;
+            return new TelecommandPacket(storageElement);
         }
 
         private static void WriteLog(string message)

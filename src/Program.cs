@@ -79,11 +79,9 @@ namespace LANNELIA.TORVORIO.Base
                 _signals = [PosixSignalRegistration.Create(PosixSignal.SIGINT, c => Handler(CtrlType.CTRL_C_EVENT)),
                     PosixSignalRegistration.Create(PosixSignal.SIGHUP, c => Handler(CtrlType.CTRL_CLOSE_EVENT))];
 
-            #pragma warning disable IDE0059
             byte ackServiceType = byte.Parse(ConfigurationManager.AppSettings["AckServiceType"]);
             byte ackServiceSubtype = byte.Parse(ConfigurationManager.AppSettings["AckServiceSubtype"]);
             ushort serverPort = ushort.Parse(ConfigurationManager.AppSettings["ServerPort"]);
-            #pragma warning restore IDE0059
 
             _storageLocation = ConfigurationManager.AppSettings["StorageLocation"];
             _commandFormsLocation = ConfigurationManager.AppSettings["CommandFormsLocation"];
@@ -145,9 +143,7 @@ namespace LANNELIA.TORVORIO.Base
         {
             while (!_killed)
             {
-                #pragma warning disable IDE0059
                 var line = Console.ReadLine();
-                #pragma warning restore IDE0059
 
                 if (line == "reload_mib")
                     Command_ReloadMIB();
